@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using RemoteDaktilo;
 using Xunit;
 using ZalnoVo.Performance;
@@ -13,20 +15,35 @@ namespace DaktiloClient.Tests
 {
     public class StartTests
     {
+        private static string Status(ClientForm form) { return ((Label)typeof(ClientForm).GetField("status", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Text; }
+
+        private static string Await(ClientForm form, string pattern)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(20); !Regex.IsMatch(Status(form), pattern) && DateTime.Now < end; Thread.Sleep(50)) Application.DoEvents();
+            Assert.Matches(pattern, Status(form));
+            return Regex.Match(Status(form), pattern).Value;
+        }
+
         [Fact]
-        public void RegistrationWithTheRelayGivesAnIdThatASecondRegistrationKeeps()
+        public void TheProgramRegistersReconnectsWithTheSameIdAndStaysEndedWhenTheUserEndsIt()
         {
             DeviceTrust.TestFolder = Peers.Temp();
-            Process relay = Peers.Stub("relay.py", "--port 17402 --data \"" + Path.Combine(DeviceTrust.TestFolder, "relay.json") + "\"");
+            string data = "--port 17402 --data \"" + System.IO.Path.Combine(DeviceTrust.TestFolder, "relay.json") + "\"";
+            Process relay = Peers.Stub("relay.py", data);
             try
             {
                 using (ClientForm form = new ClientForm())
                 {
-                    string[] ids = new string[2];
-                    for (int i = 0; i < 2; i++)
-                        using (Channel channel = new Channel(new TcpClient("127.0.0.1", 17402))) { Peers.Call(form, "Register", channel); ids[i] = DeviceTrust.SavedId(); }
-                    Assert.Equal(9, ids[0].Length);
-                    Assert.Equal(ids[0], ids[1]);
+                    form.Show();
+                    string id = Await(form, @"Cihaz ID: \d{9}");
+                    relay.Kill();
+                    Await(form, "Bağlantı kesildi");
+                    relay = Peers.Stub("relay.py", data);
+                    Assert.Equal(id, Await(form, @"Cihaz ID: \d{9}"));
+                    Peers.Call(form, "EndByUser");
+                    Await(form, "Oturumu sonlandırdınız.");
+                    for (int i = 0; i < 60; i++) { Application.DoEvents(); Thread.Sleep(50); }
+                    Assert.Equal("Oturumu sonlandırdınız.", Status(form));
                 }
             }
             finally { relay.Kill(); DeviceTrust.TestFolder = null; }
