@@ -20,7 +20,7 @@ namespace ZalnoVo.Performance {
         }
         private void Run() {
             while (true) {
-                byte[] bytes; lock (gate) { while (!closed && urgent.Count == 0 && screen.Count == 0) Monitor.Wait(gate); if (closed) return; bytes = urgent.Count > 0 ? urgent.Dequeue() : screen.Dequeue(); writingScreen = bytes.Length > 0 && bytes[0] == ScreenFlow.Frame; }
+                byte[] bytes; lock (gate) { while (!closed && urgent.Count == 0 && screen.Count == 0) Monitor.Wait(gate); if (closed) return; writingScreen = urgent.Count == 0; bytes = writingScreen ? screen.Dequeue() : urgent.Dequeue(); }
                 try { send(bytes); } catch (Exception error) { Dispose(); onError(error); return; } finally { lock (gate) writingScreen = false; }
             }
         }

@@ -25,7 +25,8 @@ namespace ZalnoVo.Performance {
             using (BinaryWriter w = new BinaryWriter(s)) {
                 using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
                 w.Write(Frame); w.Write(bounds.X); w.Write(bounds.Y); w.Write(bounds.Width); w.Write(bounds.Height); w.Flush();
-                using (Bitmap frame = new Bitmap(shot, Math.Max(1, (int)(bounds.Width * scale)), Math.Max(1, (int)(bounds.Height * scale)))) frame.Save(s, ImageFormat.Jpeg);
+                if (scale >= 1) shot.Save(s, ImageFormat.Jpeg);
+                else using (Bitmap frame = new Bitmap(shot, Math.Max(1, (int)(bounds.Width * scale)), Math.Max(1, (int)(bounds.Height * scale)))) frame.Save(s, ImageFormat.Jpeg);
                 unacknowledged.GetValue(channel, delegate { return new object(); });
                 Transport.Send(channel, s.ToArray());
             }

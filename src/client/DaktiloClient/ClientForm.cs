@@ -56,7 +56,7 @@ namespace RemoteDaktilo
             finally
             {
                 if (channel != null) { Transport.Close(channel); channel.Dispose(); }
-                current = null; active = false;
+                current = null;
                 SetStatus(endedByUser ? "Oturumu sonlandırdınız." : reason);
                 OnUi(delegate { Transport.SessionEnded(this, endedByUser); });
             }
